@@ -23,7 +23,9 @@ namespace QUAMEDOR.Tests
         {
             int port = FreePort();
             address = "http://127.0.0.1:" + port + "/";
-            System.IO.Directory.Delete(System.IO.Path.Combine(folder, "App_Data"), true);
+            string data = System.IO.Path.Combine(folder, "App_Data");
+            if (System.IO.Directory.Exists(data))
+                System.IO.Directory.Delete(data, true);
             ProcessStartInfo start = Repo.Command("bash", Repo.Root, "001_QUAMEDORRedirects/start.sh");
             start.Environment["PORT"] = port.ToString();
             start.Environment["FCGI_PORT"] = FreePort().ToString();
