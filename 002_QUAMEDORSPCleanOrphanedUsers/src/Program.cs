@@ -125,6 +125,7 @@ namespace QUAMEDOR.SP.CleanOrphanedUsers
 
         private static void ProcessWeb(SPWeb web, UserProfileManager profileManager)
         {
+            ProcessLists(web, profileManager);
             List<SPUser> OrphandedUsers = GetOrphanedUsers(web, profileManager);
             // With -testmode the same users are only reported and nothing is removed.
             if (!blnTestMode)
