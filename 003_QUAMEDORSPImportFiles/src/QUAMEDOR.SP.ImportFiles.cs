@@ -350,11 +350,11 @@ namespace QUAMEDOR.SP.ImportFiles
 
                 if (destURL.LastIndexOf("/") == destURL.Length - 1)
                 {
-                    destURL += srcUrl.Substring(srcUrl.LastIndexOf("\\") + 1);
+                    destURL += srcUrl.Substring(srcUrl.LastIndexOf(Path.DirectorySeparatorChar) + 1);
                 }
                 else
                 {
-                    destURL = destURL + "/" + srcUrl.Substring(srcUrl.LastIndexOf("\\") + 1);
+                    destURL = destURL + "/" + srcUrl.Substring(srcUrl.LastIndexOf(Path.DirectorySeparatorChar) + 1);
                 }
 
                 using (SPWeb web = new SPSite(destURL).OpenWeb())
