@@ -77,6 +77,10 @@ namespace QUAMEDOR.Redirects
                 lblError.Text = error.Message;
                 lblError.Visible = true;
             }
+            finally
+            {
+                SqlConn.Close();
+            }
         }
 
 
@@ -162,7 +166,7 @@ namespace QUAMEDOR.Redirects
         /// </summary>
         private string CleanSiteName(string SiteName)
         {
-            if (txtName.Text.Contains("." + ConfigurationManager.AppSettings["Domain"]))
+            if (SiteName.Contains("." + ConfigurationManager.AppSettings["Domain"]))
             {
                 return SiteName.Substring(0, SiteName.IndexOf("." + ConfigurationManager.AppSettings["Domain"]));
             }
@@ -238,6 +242,10 @@ namespace QUAMEDOR.Redirects
                 lblError_search.Text = error.Message;
                 lblError_search.Visible = true;
             }
+            finally
+            {
+                SqlConn.Close();
+            }
         }
 
 
@@ -256,7 +264,7 @@ namespace QUAMEDOR.Redirects
                 return;
             }
 
-            if (!SiteNameExists(txtName_search.Text.Trim(), hidId.Value))
+            if (!SiteNameExists(CleanSiteName(txtName_search.Text.Trim()), hidId.Value))
             {
 
                 SqlConnection SqlConn = new SqlConnection(ConfigurationManager.ConnectionStrings["sqlConn"].ConnectionString);
@@ -269,7 +277,7 @@ namespace QUAMEDOR.Redirects
                     {
                         SqlComm.Connection = SqlConn;
                         SqlComm.CommandText = sql;
-                        SqlComm.Parameters.AddWithValue("@name", txtName_search.Text.Trim());
+                        SqlComm.Parameters.AddWithValue("@name", CleanSiteName(txtName_search.Text.Trim()));
                         SqlComm.Parameters.AddWithValue("@url", txtUrl_search.Text.Trim());
                         SqlComm.Parameters.AddWithValue("@requestorLogin", txtRequestor_search.Text.Trim());
                         SqlComm.Parameters.AddWithValue("@active", chkActive_search.Checked.ToString());

@@ -42,7 +42,7 @@ namespace QUAMEDOR.Redirects
 
                     SqlConn.Close();
                     
-                    if(Request.QueryString["aspxerrorpath"] != null)
+                    if(Request.QueryString["aspxerrorpath"] != null && Request.QueryString["aspxerrorpath"].StartsWith("/"))
                         Response.Redirect(_Url + Request.QueryString["aspxerrorpath"], false);
                     else
                         Response.Redirect(_Url, false);
@@ -63,6 +63,10 @@ namespace QUAMEDOR.Redirects
         catch (Exception error)
         {
             Response.Write("<b><font color='red'>Error: " + HttpUtility.HtmlEncode(error.Message) + "</font></b><br /><br />");
+        }
+        finally
+        {
+            SqlConn.Close();
         }
     }
 

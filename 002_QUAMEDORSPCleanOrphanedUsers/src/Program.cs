@@ -60,6 +60,7 @@ namespace QUAMEDOR.SP.CleanOrphanedUsers
                         // The value of -site is the next argument, which is consumed here so the
                         // loop does not treat it as a flag.
                         i++;
+                        if (i == args.Length) goto default;
                         strSite = args[i];
                         break;
                     case "-recursive":
@@ -139,34 +140,24 @@ namespace QUAMEDOR.SP.CleanOrphanedUsers
 
         private static void ProcessLists(SPWeb web, UserProfileManager profileManager)
         {
-            // As in ProcessGroups, the web passed in is disposed on every return, including when
-            // an exception is thrown.
-            SPWeb webdispose = web;
-            try
+            foreach (SPList list in web.Lists)
             {
-                foreach (SPList list in web.Lists)
+                // Only lists with their own permissions are scanned for direct user
+                // assignments; lists that inherit take them from the web.
+                if (list.HasUniqueRoleAssignments)
                 {
-                    // Only lists with their own permissions are scanned for direct user
-                    // assignments; lists that inherit take them from the web.
-                    if (list.HasUniqueRoleAssignments)
-                    {
-                        List<SPUser> OrphandedUsers = GetOrphanedUsers(list, profileManager);
-                        if (!blnTestMode)
-                            CleanOrphanedUsersFromObject(list, OrphandedUsers);
-                        else
-                            WriteTestModeData(list, OrphandedUsers);
-                    }
-                    // Folders are examined even when the list itself inherits, because a folder
-                    // can still have its own permissions.
-                    if (list.Folders.Count > 0)
-                    {
-                        ProcessFolders(list, profileManager);
-                    }
+                    List<SPUser> OrphandedUsers = GetOrphanedUsers(list, profileManager);
+                    if (!blnTestMode)
+                        CleanOrphanedUsersFromObject(list, OrphandedUsers);
+                    else
+                        WriteTestModeData(list, OrphandedUsers);
                 }
-            }
-            finally
-            {
-                if (webdispose != null) webdispose.Dispose();
+                // Folders are examined even when the list itself inherits, because a folder
+                // can still have its own permissions.
+                if (list.Folders.Count > 0)
+                {
+                    ProcessFolders(list, profileManager);
+                }
             }
         }
 
@@ -201,23 +192,13 @@ namespace QUAMEDOR.SP.CleanOrphanedUsers
 
         private static void ProcessGroups(SPWeb web, UserProfileManager profileManager)
         {
-            // The web passed in is disposed in the finally block on every return, including when
-            // an exception is thrown.
-            SPWeb webdispose = web;
-            try
+            foreach (SPGroup group in web.Groups)
             {
-                foreach (SPGroup group in web.Groups)
-                {
-                    List<SPUser> OrphandedUsers = GetOrphanedUsers(group, profileManager);
-                    if (!blnTestMode)
-                        CleanOrphanedUsersFromObject(group, OrphandedUsers);
-                    else
-                        WriteTestModeData(group, OrphandedUsers);
-                }
-            }
-            finally
-            {
-                if (webdispose != null) webdispose.Dispose();
+                List<SPUser> OrphandedUsers = GetOrphanedUsers(group, profileManager);
+                if (!blnTestMode)
+                    CleanOrphanedUsersFromObject(group, OrphandedUsers);
+                else
+                    WriteTestModeData(group, OrphandedUsers);
             }
         }
         #endregion ProcessSiteObjects
@@ -465,6 +446,7 @@ namespace QUAMEDOR.SP.CleanOrphanedUsers
                         {
                             foreach (SPAlert alert in web.Alerts)
                             {
+                                if (alert.User.LoginName != user.LoginName) continue;
                                 Console.WriteLine("    -delete alert: {0}", alert.Title);
                             }
                             
@@ -547,6 +529,7 @@ namespace QUAMEDOR.SP.CleanOrphanedUsers
                     {
                         foreach (SPAlert alert in web.Alerts)
                         {
+                            if (alert.User.LoginName != user.LoginName) continue;
                             Console.WriteLine("  Subweb with inherited permissions: {0}", web.Title);
                             Console.WriteLine("    -delete alert: {0}", alert.Title);
                         }

@@ -50,7 +50,7 @@ namespace QUAMEDOR.SP.ImportFiles
                         WriteDebug("Begin Processing File Uploads");
                     }
 
-                    ProcessFileUploads(strSource, strDestination);
+                    ProcessFileUploads(strSource, CleanUriString(strDestination));
 
                     if (blnDebug)
                     {
@@ -68,7 +68,8 @@ namespace QUAMEDOR.SP.ImportFiles
                             WriteDebug("Begin processing recursive folders");
                         }
 
-                        using (SPWeb web = new SPSite(strDestination).OpenWeb())
+                        using (SPSite site = new SPSite(strDestination))
+                        using (SPWeb web = site.OpenWeb())
                         {
                             try
                             {
@@ -130,20 +131,22 @@ namespace QUAMEDOR.SP.ImportFiles
         private static void GetArgs(string[] args)
         {   
             // A flag that takes a value uses the next argument; when the flag is the last
-            // argument, args[i] reads past the end and throws.
+            // argument, it is left unset.
             for(int i = 0; i < args.Length; i++)
             {
                 switch (args[i])
                 {
                     case "-source":
                         i++;
-                        strSource = args[i];
+                        if (i < args.Length)
+                            strSource = args[i];
                         break;
                     case "-destination":
                         i++;
                         // The destination is unescaped so that a URL copied from a browser, with
                         // %20 for example, can be used.
-                        strDestination = Uri.UnescapeDataString(args[i]);
+                        if (i < args.Length)
+                            strDestination = Uri.UnescapeDataString(args[i]);
                         break;
                     case "-recursive":
                         blnRecursive = true;        
@@ -287,9 +290,8 @@ namespace QUAMEDOR.SP.ImportFiles
             // counted.
             string safeName = sb.ToString().Trim();
 
-            // One Replace pass can still leave a double dot, because "..." becomes "..", which
-            // remains in the name.
-            if (safeName.Contains(".."))
+            // Replace runs until no double dot is left, because one pass turns "..." into "..".
+            while (safeName.Contains(".."))
             {
                 safeName = safeName.Replace("..", ".");
                 blnReplacedName = true;
@@ -357,7 +359,8 @@ namespace QUAMEDOR.SP.ImportFiles
                     destURL = destURL + "/" + srcUrl.Substring(srcUrl.LastIndexOf(Path.DirectorySeparatorChar) + 1);
                 }
 
-                using (SPWeb web = new SPSite(destURL).OpenWeb())
+                using (SPSite site = new SPSite(destURL))
+                using (SPWeb web = site.OpenWeb())
                 {
 
                     Stream fileStream = File.OpenRead(srcUrl);
@@ -374,10 +377,8 @@ namespace QUAMEDOR.SP.ImportFiles
                         string origFilename = destURL.Substring(destURL.LastIndexOf("/") + 1);
                         string webSafeFilename = MakeNameWebSafe(origFilename);
 
-                        // Replace swaps every occurrence of the original name in the URL, not just
-                        // the last segment, so a folder in the path that contains the same text as
-                        // the file name is rewritten too.
-                        validUrl = destURL.Replace(origFilename, webSafeFilename);
+                        // Only the last segment, the file name, is swapped for the web safe name.
+                        validUrl = destURL.Substring(0, destURL.LastIndexOf("/") + 1) + webSafeFilename;
 
                         if (blnDebug)
                         {
@@ -582,22 +583,16 @@ namespace QUAMEDOR.SP.ImportFiles
         {
             Boolean blnLibrary = false;
 
-            // The using block disposes the SPWeb it was given, which is the same object the caller
-            // is still working with once this method returns.
-            using (web)
+            try
             {
-                try
+                if (web.Folders[strLibrary].Exists)
                 {
-                    if (web.Folders[strLibrary].Exists)
-                    {
-                        blnLibrary = true;
-                    }
+                    blnLibrary = true;
                 }
-                catch
-                {
-                    web.Dispose();
-                    blnLibrary = false;
-                }
+            }
+            catch
+            {
+                blnLibrary = false;
             }
 
             if (blnDebug)
@@ -618,29 +613,24 @@ namespace QUAMEDOR.SP.ImportFiles
         {
             Boolean blnFolder = false;
 
-            // The passed-in SPWeb is disposed when this block ends, just as in LibraryExists.
-            using (web)
+            // An empty SubFolders collection means the indexer is not called at all and the
+            // result is false.
+            if (parentFolder.SubFolders.Count > 0)
             {
-                // An empty SubFolders collection means the indexer is not called at all and the
-                // result is false.
-                if (parentFolder.SubFolders.Count > 0)
+                try
                 {
-                    try
+                    // The indexer throws when no folder has that name; the catch turns that
+                    // into false.
+                    if (parentFolder.SubFolders[strFolder].Exists)
                     {
-                        // The indexer throws when no folder has that name; the catch turns that
-                        // into false.
-                        if (parentFolder.SubFolders[strFolder].Exists)
-                        {
-                            blnFolder = true;
-                        }
+                        blnFolder = true;
                     }
-                    catch
-                    {
-                        web.Dispose();
-                        return false;
-                    }
-
                 }
+                catch
+                {
+                    return false;
+                }
+
             }
 
             if (blnDebug)

@@ -161,7 +161,7 @@ namespace Microsoft.SharePoint
         {
             return Load().Root.Elements("alert")
                 .Where(a => login == null || string.Equals((string)a.Attribute("user"), login, StringComparison.OrdinalIgnoreCase))
-                .Select(a => new SPAlert(new Guid((string)a.Attribute("id")), (string)a.Attribute("title")));
+                .Select(a => new SPAlert(new Guid((string)a.Attribute("id")), (string)a.Attribute("title"), new SPUser(this, (string)a.Attribute("user"), false)));
         }
 
         public SPFolder GetFolder(string url)
@@ -279,14 +279,16 @@ namespace Microsoft.SharePoint
 
     public class SPAlert
     {
-        internal SPAlert(Guid id, string title)
+        internal SPAlert(Guid id, string title, SPUser user)
         {
             ID = id;
             Title = title;
+            User = user;
         }
 
         public Guid ID { get; private set; }
         public string Title { get; private set; }
+        public SPUser User { get; private set; }
     }
 
     public class SPAlertCollection : SPCollection<SPAlert>

@@ -49,6 +49,8 @@ namespace QUAMEDOR.Tests
             Assert.Contains("Folder Name: Reports\nUser to delete: CONTOSO\\dave\n", output);
             Assert.Contains("Site Name: team\nUser to delete: CONTOSO\\bob\n", output);
             Assert.Contains("Subweb with inherited permissions: Projects\n    -delete alert: Project updates", output);
+            Assert.DoesNotContain("Team news", output);
+            Assert.DoesNotContain("Milestones", output);
             Assert.Contains("Group Name: Team Members\nUser to delete: CONTOSO\\dave\n", output);
             Assert.DoesNotContain("alice", output);
             Assert.DoesNotContain("NT AUTHORITY", output);

@@ -49,6 +49,13 @@ namespace QUAMEDOR.Tests
         }
 
         [Fact]
+        public void ADefaultViewDestinationUploadsIntoTheLibrary()
+        {
+            Import("-source", source, "-destination", Destination + "/Forms/AllItems.aspx");
+            Assert.True(InLibrary("readme.txt"));
+        }
+
+        [Fact]
         public void RecursiveBuildsTheSubfolderTree()
         {
             Assert.Contains("Total Files Uploaded: 4", Import("-source", source, "-destination", Destination, "-recursive"));

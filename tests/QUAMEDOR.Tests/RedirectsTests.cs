@@ -107,6 +107,7 @@ namespace QUAMEDOR.Tests
             Assert.Equal("http://example.org/docs", site.Get("docs.localhost", "/").Headers.Location.OriginalString);
             Assert.Equal("/default.aspx?aspxerrorpath=/guide/intro.aspx", site.Get("docs.localhost", "/guide/intro.aspx").Headers.Location.OriginalString);
             Assert.Equal("http://example.org/docs/guide/intro.aspx", site.Get("docs.localhost", "/default.aspx?aspxerrorpath=/guide/intro.aspx").Headers.Location.OriginalString);
+            Assert.Equal("http://example.org/docs", site.Get("docs.localhost", "/default.aspx?aspxerrorpath=guide").Headers.Location.OriginalString);
             Assert.Contains("The redirect for nosuch does not exist in the database.", Site.Body(site.Get("nosuch.localhost", "/")));
         }
 
