@@ -127,12 +127,12 @@ namespace QUAMEDOR.SP.CleanOrphanedUsers
         private static void ProcessWeb(SPWeb web, UserProfileManager profileManager)
         {
             ProcessLists(web, profileManager);
-            List<SPUser> OrphandedUsers = GetOrphanedUsers(web, profileManager);
+            List<SPUser> OrphanedUsers = GetOrphanedUsers(web, profileManager);
             // With -testmode the same users are only reported and nothing is removed.
             if (!blnTestMode)
-                CleanOrphanedUsersFromObject(web, OrphandedUsers);
+                CleanOrphanedUsersFromObject(web, OrphanedUsers);
             else
-                WriteTestModeData(web, OrphandedUsers);
+                WriteTestModeData(web, OrphanedUsers);
             
             // Group membership is checked after the web's own users.
             ProcessGroups(web, profileManager);
@@ -146,11 +146,11 @@ namespace QUAMEDOR.SP.CleanOrphanedUsers
                 // assignments; lists that inherit take them from the web.
                 if (list.HasUniqueRoleAssignments)
                 {
-                    List<SPUser> OrphandedUsers = GetOrphanedUsers(list, profileManager);
+                    List<SPUser> OrphanedUsers = GetOrphanedUsers(list, profileManager);
                     if (!blnTestMode)
-                        CleanOrphanedUsersFromObject(list, OrphandedUsers);
+                        CleanOrphanedUsersFromObject(list, OrphanedUsers);
                     else
-                        WriteTestModeData(list, OrphandedUsers);
+                        WriteTestModeData(list, OrphanedUsers);
                 }
                 // Folders are examined even when the list itself inherits, because a folder
                 // can still have its own permissions.
@@ -175,11 +175,11 @@ namespace QUAMEDOR.SP.CleanOrphanedUsers
                         // below runs either way.
                         if (folder.Folder.Item.HasUniqueRoleAssignments)
                         {
-                            List<SPUser> OrphandedUsers = GetOrphanedUsers(folder.Folder, profileManager);
+                            List<SPUser> OrphanedUsers = GetOrphanedUsers(folder.Folder, profileManager);
                             if (!blnTestMode)
-                                CleanOrphanedUsersFromObject(folder.Folder, OrphandedUsers);
+                                CleanOrphanedUsersFromObject(folder.Folder, OrphanedUsers);
                             else
-                                WriteTestModeData(folder.Folder, OrphandedUsers);
+                                WriteTestModeData(folder.Folder, OrphanedUsers);
                         }
                         if (folder.Folder.SubFolders.Count > 0)
                         {
@@ -194,11 +194,11 @@ namespace QUAMEDOR.SP.CleanOrphanedUsers
         {
             foreach (SPGroup group in web.Groups)
             {
-                List<SPUser> OrphandedUsers = GetOrphanedUsers(group, profileManager);
+                List<SPUser> OrphanedUsers = GetOrphanedUsers(group, profileManager);
                 if (!blnTestMode)
-                    CleanOrphanedUsersFromObject(group, OrphandedUsers);
+                    CleanOrphanedUsersFromObject(group, OrphanedUsers);
                 else
-                    WriteTestModeData(group, OrphandedUsers);
+                    WriteTestModeData(group, OrphanedUsers);
             }
         }
         #endregion ProcessSiteObjects
@@ -209,17 +209,17 @@ namespace QUAMEDOR.SP.CleanOrphanedUsers
         /// </summary>
         private static List<SPUser> GetOrphanedUsers(SPWeb web, UserProfileManager profileManager)
         {
-            List<SPUser> OrphandUsers = new List<SPUser>();
+            List<SPUser> OrphanedUsers = new List<SPUser>();
             foreach (SPUser user in web.Users)
             {
-                AddUserToOrphanedUsersList(profileManager, OrphandUsers, user);
+                AddUserToOrphanedUsersList(profileManager, OrphanedUsers, user);
             }
-            return OrphandUsers;
+            return OrphanedUsers;
         }
 
         private static List<SPUser> GetOrphanedUsers(SPList list, UserProfileManager profileManager)
         {
-            List<SPUser> OrphandUsers = new List<SPUser>();
+            List<SPUser> OrphanedUsers = new List<SPUser>();
             // Only role assignments made directly to a user are checked; group assignments are
             // left as they are.
             foreach (SPRoleAssignment role in list.RoleAssignments)
@@ -227,34 +227,34 @@ namespace QUAMEDOR.SP.CleanOrphanedUsers
                 if (role.Member is SPUser)
                 {
                     SPUser user = (SPUser)role.Member;
-                    AddUserToOrphanedUsersList(profileManager, OrphandUsers, user);
+                    AddUserToOrphanedUsersList(profileManager, OrphanedUsers, user);
                 }
             }
-            return OrphandUsers;
+            return OrphanedUsers;
         }
 
         private static List<SPUser> GetOrphanedUsers(SPFolder folder, UserProfileManager profileManager)
         {
-            List<SPUser> OrphandUsers = new List<SPUser>();
+            List<SPUser> OrphanedUsers = new List<SPUser>();
             foreach (SPRoleAssignment role in folder.Item.RoleAssignments)
             {
                 if (role.Member is SPUser)
                 {
                     SPUser user = (SPUser)role.Member;
-                    AddUserToOrphanedUsersList(profileManager, OrphandUsers, user);
+                    AddUserToOrphanedUsersList(profileManager, OrphanedUsers, user);
                 }
             }
-            return OrphandUsers;
+            return OrphanedUsers;
         }
 
         private static List<SPUser> GetOrphanedUsers(SPGroup group, UserProfileManager profileManager)
         {
-            List<SPUser> OrphandUsers = new List<SPUser>();
+            List<SPUser> OrphanedUsers = new List<SPUser>();
             foreach (SPUser user in group.Users)
             {
-                AddUserToOrphanedUsersList(profileManager, OrphandUsers, user);
+                AddUserToOrphanedUsersList(profileManager, OrphanedUsers, user);
             }
-            return OrphandUsers;
+            return OrphanedUsers;
         }
 
         private static bool IsValidUser(SPUser user)
@@ -267,7 +267,7 @@ namespace QUAMEDOR.SP.CleanOrphanedUsers
                 return true;
         }
 
-        private static void AddUserToOrphanedUsersList(UserProfileManager profileManager, List<SPUser> OrphandUsers, SPUser user)
+        private static void AddUserToOrphanedUsersList(UserProfileManager profileManager, List<SPUser> OrphanedUsers, SPUser user)
         {
             // Domain groups are skipped and only individual accounts are checked against the
             // profile store.
@@ -276,7 +276,7 @@ namespace QUAMEDOR.SP.CleanOrphanedUsers
                 // A user counts as orphaned when the profile store has no entry for the name
                 // returned by ToString(); a user that has a profile is left alone.
                 if (!profileManager.UserExists(user.ToString()))
-                    OrphandUsers.Add(user);
+                    OrphanedUsers.Add(user);
             }
         }
         #endregion GetOrphanedUsers
@@ -345,7 +345,7 @@ namespace QUAMEDOR.SP.CleanOrphanedUsers
                 Console.WriteLine("Removed user: " + user.LoginName);
             }
         }
-        #endregion CleanOrphandedUsers
+        #endregion CleanOrphanedUsers
 
         #region CleanAlerts
         private static void CleanAlerts(SPWeb web, SPUser user)
@@ -374,11 +374,11 @@ namespace QUAMEDOR.SP.CleanOrphanedUsers
         {
             foreach (SPWeb web in parentWeb.Webs)
             {
-                List<SPUser> OrphandedUsers = GetOrphanedUsers(web, profileManager);
+                List<SPUser> OrphanedUsers = GetOrphanedUsers(web, profileManager);
                 if (!blnTestMode)
-                    CleanOrphanedUsersFromObject(web, OrphandedUsers);
+                    CleanOrphanedUsersFromObject(web, OrphanedUsers);
                 else
-                    WriteTestModeData(web, OrphandedUsers);
+                    WriteTestModeData(web, OrphanedUsers);
 
                 if (web.Webs.Count > 0)
                 {
@@ -393,11 +393,11 @@ namespace QUAMEDOR.SP.CleanOrphanedUsers
         {
             foreach (SPFolder folder in parentFolder.SubFolders)
             {
-                List<SPUser> OrphandedUsers = GetOrphanedUsers(folder, profileManager);
+                List<SPUser> OrphanedUsers = GetOrphanedUsers(folder, profileManager);
                 if (!blnTestMode)
-                    CleanOrphanedUsersFromObject(folder, OrphandedUsers);
+                    CleanOrphanedUsersFromObject(folder, OrphanedUsers);
                 else
-                    WriteTestModeData(folder, OrphandedUsers);
+                    WriteTestModeData(folder, OrphanedUsers);
 
                 if (folder.SubFolders.Count > 0)
                 {
@@ -431,13 +431,13 @@ namespace QUAMEDOR.SP.CleanOrphanedUsers
         /// Reports what the matching clean-up would remove, writing "No users to remove." when the
         /// list is empty.
         /// </summary>
-        private static void WriteTestModeData(SPWeb web, List<SPUser> OrphandedUsers)
+        private static void WriteTestModeData(SPWeb web, List<SPUser> OrphanedUsers)
         {
             Console.WriteLine("------------------------------------");
             Console.WriteLine("Site Name: " + web.Name.ToString());
-            if (OrphandedUsers.Count > 0)
+            if (OrphanedUsers.Count > 0)
             {
-                foreach (SPUser user in OrphandedUsers)
+                foreach (SPUser user in OrphanedUsers)
                 {
                     Console.WriteLine("User to delete: " + user.LoginName);
                     if (blnCleanAlerts)
@@ -464,13 +464,13 @@ namespace QUAMEDOR.SP.CleanOrphanedUsers
             }
         }
 
-        private static void WriteTestModeData(SPList list, List<SPUser> OrphandedUsers)
+        private static void WriteTestModeData(SPList list, List<SPUser> OrphanedUsers)
         {
             Console.WriteLine("------------------------------------");
             Console.WriteLine("List Name: " + list.Title.ToString());
-            if (OrphandedUsers.Count > 0)
+            if (OrphanedUsers.Count > 0)
             {
-                foreach (SPUser user in OrphandedUsers)
+                foreach (SPUser user in OrphanedUsers)
                 {
                     Console.WriteLine("User to delete: " + user.LoginName);
                 }
@@ -481,13 +481,13 @@ namespace QUAMEDOR.SP.CleanOrphanedUsers
             }
         }
         
-        private static void WriteTestModeData(SPFolder folder, List<SPUser> OrphandedUsers)
+        private static void WriteTestModeData(SPFolder folder, List<SPUser> OrphanedUsers)
         {
             Console.WriteLine("------------------------------------");
             Console.WriteLine("Folder Name: " + folder.Name.ToString());
-            if (OrphandedUsers.Count > 0)
+            if (OrphanedUsers.Count > 0)
             {
-                foreach (SPUser user in OrphandedUsers)
+                foreach (SPUser user in OrphanedUsers)
                 {
                     Console.WriteLine("User to delete: " + user.LoginName);
                 }
@@ -498,13 +498,13 @@ namespace QUAMEDOR.SP.CleanOrphanedUsers
             }
         }
 
-        private static void WriteTestModeData(SPGroup group, List<SPUser> OrphandedUsers)
+        private static void WriteTestModeData(SPGroup group, List<SPUser> OrphanedUsers)
         {
             Console.WriteLine("------------------------------------");
             Console.WriteLine("Group Name: " + group.Name.ToString());
-            if (OrphandedUsers.Count > 0)
+            if (OrphanedUsers.Count > 0)
             {
-                foreach (SPUser user in OrphandedUsers)
+                foreach (SPUser user in OrphanedUsers)
                 {
                     Console.WriteLine("User to delete: " + user.LoginName);
                 }
