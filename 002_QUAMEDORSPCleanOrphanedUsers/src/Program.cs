@@ -289,7 +289,7 @@ namespace QUAMEDOR.SP.CleanOrphanedUsers
         private static void CleanOrphanedUsersFromObject(SPWeb web, List<SPUser> OrphanedUsers)
         {
             Console.WriteLine("---------------------------------");
-            Console.WriteLine("Site: " + web.Name.ToString());
+            Console.WriteLine("Site: " + web.Name);
             foreach (SPUser user in OrphanedUsers)
             {
                 web.Users.Remove(user.LoginName);
@@ -308,7 +308,7 @@ namespace QUAMEDOR.SP.CleanOrphanedUsers
         private static void CleanOrphanedUsersFromObject(SPList list, List<SPUser> OrphanedUsers)
         {
             Console.WriteLine("---------------------------------");
-            Console.WriteLine("List: " + list.Title.ToString());
+            Console.WriteLine("List: " + list.Title);
 
             foreach (SPUser roleUser in OrphanedUsers)
             {
@@ -323,7 +323,7 @@ namespace QUAMEDOR.SP.CleanOrphanedUsers
         private static void CleanOrphanedUsersFromObject(SPFolder folder, List<SPUser> OrphanedUsers)
         {
             Console.WriteLine("---------------------------------");
-            Console.WriteLine("Folder: " + folder.Name.ToString());
+            Console.WriteLine("Folder: " + folder.Name);
 
             foreach (SPUser roleUser in OrphanedUsers)
             {
@@ -337,7 +337,7 @@ namespace QUAMEDOR.SP.CleanOrphanedUsers
         private static void CleanOrphanedUsersFromObject(SPGroup group, List<SPUser> OrphanedUsers)
         {
             Console.WriteLine("---------------------------------");
-            Console.WriteLine("Group: " + group.Name.ToString());
+            Console.WriteLine("Group: " + group.Name);
             
             foreach (SPUser user in OrphanedUsers)
             {
@@ -434,7 +434,7 @@ namespace QUAMEDOR.SP.CleanOrphanedUsers
         private static void WriteTestModeData(SPWeb web, List<SPUser> OrphanedUsers)
         {
             Console.WriteLine("------------------------------------");
-            Console.WriteLine("Site Name: " + web.Name.ToString());
+            Console.WriteLine("Site Name: " + web.Name);
             if (OrphanedUsers.Count > 0)
             {
                 foreach (SPUser user in OrphanedUsers)
@@ -467,7 +467,7 @@ namespace QUAMEDOR.SP.CleanOrphanedUsers
         private static void WriteTestModeData(SPList list, List<SPUser> OrphanedUsers)
         {
             Console.WriteLine("------------------------------------");
-            Console.WriteLine("List Name: " + list.Title.ToString());
+            Console.WriteLine("List Name: " + list.Title);
             if (OrphanedUsers.Count > 0)
             {
                 foreach (SPUser user in OrphanedUsers)
@@ -484,7 +484,7 @@ namespace QUAMEDOR.SP.CleanOrphanedUsers
         private static void WriteTestModeData(SPFolder folder, List<SPUser> OrphanedUsers)
         {
             Console.WriteLine("------------------------------------");
-            Console.WriteLine("Folder Name: " + folder.Name.ToString());
+            Console.WriteLine("Folder Name: " + folder.Name);
             if (OrphanedUsers.Count > 0)
             {
                 foreach (SPUser user in OrphanedUsers)
@@ -501,7 +501,7 @@ namespace QUAMEDOR.SP.CleanOrphanedUsers
         private static void WriteTestModeData(SPGroup group, List<SPUser> OrphanedUsers)
         {
             Console.WriteLine("------------------------------------");
-            Console.WriteLine("Group Name: " + group.Name.ToString());
+            Console.WriteLine("Group Name: " + group.Name);
             if (OrphanedUsers.Count > 0)
             {
                 foreach (SPUser user in OrphanedUsers)

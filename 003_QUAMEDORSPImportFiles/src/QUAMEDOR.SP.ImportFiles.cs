@@ -213,7 +213,7 @@ namespace QUAMEDOR.SP.ImportFiles
                     //Check if any more folders within this folder.
                     if (FolderContainsOtherFolders(folder))
                     {
-                        BuildAndPopulateTree(folder.FullName.ToString(), childFolder);
+                        BuildAndPopulateTree(folder.FullName, childFolder);
                     }
                 }
             }
@@ -447,7 +447,7 @@ namespace QUAMEDOR.SP.ImportFiles
         {
             if (blnDebug)
             {
-                WriteDebug("Create subfolder: " + newFolder + " in " + folder.Name.ToString());
+                WriteDebug("Create subfolder: " + newFolder + " in " + folder.Name);
             }
             return folder.SubFolders.Add(newFolder);
         }
@@ -635,7 +635,7 @@ namespace QUAMEDOR.SP.ImportFiles
 
             if (blnDebug)
             {
-                WriteDebug("Folder '" + strFolder + "' in '" + parentFolder.Name.ToString() + "' exists: " + blnFolder);
+                WriteDebug("Folder '" + strFolder + "' in '" + parentFolder.Name + "' exists: " + blnFolder);
             }
             return blnFolder;
         }
