@@ -19,7 +19,7 @@ namespace QUAMEDOR.Redirects
 	    // Get alias url
         string sql = "SELECT url FROM Redirects WHERE name = @name";
 
-        SqlConnection SqlConn = new SqlConnection(ConfigurationManager.ConnectionStrings["SqlConn"].ConnectionString);
+        SqlConnection SqlConn = new SqlConnection(ConfigurationManager.ConnectionStrings["sqlConn"].ConnectionString);
 
         try
         {
@@ -78,9 +78,9 @@ namespace QUAMEDOR.Redirects
     {
         string SiteName = Request.ServerVariables["SERVER_NAME"];
 
-        if (SiteName.Contains("." + ConfigurationManager.AppSettings["domain"]))
+        if (SiteName.Contains("." + ConfigurationManager.AppSettings["Domain"]))
         {
-            SiteName = SiteName.Substring(0, SiteName.IndexOf("." + ConfigurationManager.AppSettings["domain"]));
+            SiteName = SiteName.Substring(0, SiteName.IndexOf("." + ConfigurationManager.AppSettings["Domain"]));
         }
         return SiteName;
     }
